@@ -1,0 +1,5 @@
+namespace TweakDeck;
+
+public partial class App : System.Windows.Application
+{
+}
