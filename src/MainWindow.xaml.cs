@@ -453,7 +453,7 @@ public partial class MainWindow : Window
     {
         List<SelectableItem> items = _page == "uninstall"
             ? await Task.Run(() => Uninstaller.ListInstalled().Select(app => (SelectableItem)new ProgramItem(app)).ToList())
-            : await Task.Run(() => Debloat.FindInstalled().Select(app => (SelectableItem)new PackageItem(app.Name, app.Display)).ToList());
+            : await Task.Run(() => Debloat.FindInstalled().Select(app => (SelectableItem)new PackageItem(app.Package, app.Name)).ToList());
         Fill(items);
     }
 
