@@ -138,11 +138,11 @@ public partial class MainWindow : Window
         ResultsScroll.ScrollToTop();
         // Exactly one nav button gets the active style; the Tag strings must match these page
         // keys.
-        foreach (var (button, billing) in new[]
+        foreach (var (button, key) in new[]
         {
             (NavTweaks, "tweaks"), (NavApps, "apps"), (NavUninstall, "uninstall"), (NavDebloat, "debloat")
         })
-            button.Style = (Style)FindResource(billing == page ? "NavActive" : "NavButton");
+            button.Style = (Style)FindResource(key == page ? "NavActive" : "NavButton");
 
         var tweaks = page == "tweaks";
         SourcePanel.Visibility = page == "apps" ? Visibility.Visible : Visibility.Collapsed;
