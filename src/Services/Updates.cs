@@ -23,7 +23,7 @@ internal static class Updates
     /// its own; each call passes its own token instead.
     /// </summary>
     private static readonly HttpClient Client = new(new HttpClientHandler { AllowAutoRedirect = false })
-    { MaxResponseContentBufferSize = 16 * 1024, Timeout = System.Threading.Timeout.InfiniteTimeSpan };
+    { MaxResponseContentBufferSize = ManifestLimit, Timeout = System.Threading.Timeout.InfiniteTimeSpan };
     private static readonly JsonSerializerOptions Json = new(JsonSerializerDefaults.Web);
     private const string PublicKey = "MFkwEwYHKoZIzj0CAQYIKoZIzj0DAQcDQgAEyOe56otWutLy+oxi68GpSOG73Ixb32NaR/04ViRUmNoiNV9Ca1/YSy5IKev8isp1tmBJTAFgQC1Y9fCwuHg4wQ==";
     private const int ManifestLimit = 16 * 1024;
